@@ -206,7 +206,7 @@ namespace WolfRiding.Dev
         {
             var p = Player.m_localPlayer;
             yield return StartCoroutine(Scene(p));
-            var g = TameWolf(_spot);
+            var g = TameWolf(_spot, 0f);
             yield return new WaitForSecondsRealtime(1f);
             float h0 = g.Character.GetMaxHealth();
 

@@ -14,7 +14,7 @@ namespace WolfRiding.Dev;
 public partial class SelfTest : MonoBehaviour
 {
   private readonly List<string> _report = new();
-  private static readonly List<(Character Target, Character By, float Amount)> Hits = new();
+  private static readonly List<(Character victim, Character attacker, float damage)> Hits = new();
   private float _footJolt = 3f, _footTurn = 0.1f;
 
   /// <summary>The space of the character's visual mesh: the LevelEffects transform if there is one, else "Visual",
@@ -151,6 +151,22 @@ public partial class SelfTest : MonoBehaviour
     // InverseTransformPoint works in the seat's scaled units, so multiplying by the scale gives
     // metres.
     return seat.InverseTransformPoint(hip.position).y * seat.lossyScale.y;
+  }
+
+  /// <summary>One hit of the wolf's bite (the lunge's with secondary) on the victim, dealt at once through
+  ///     Character.Damage as an attack deals it; the damage that reached the victim, or 0 when none did.
+  ///     The rider is never the victim.</summary>
+  private static float Measure(Player p, WolfGear g, Character victim, bool secondary)
+  {
+    var bites = g.Humanoid.m_defaultItems;
+    if (victim == null || victim == p || bites == null || bites.Length == 0) { return 0f; }
+    var bite = bites[secondary ? bites.Length - 1 : 0].GetComponent<ItemDrop>().m_itemData;
+    var hit = new HitData { m_damage = bite.m_shared.m_damages, m_point = victim.transform.position, m_dir = g.transform.forward };
+    hit.SetAttacker(g.Character);
+    var count = Hits.Count;
+    victim.Damage(hit);
+    // RecordHit notes what reached RPC_Damage, after the lunge's bonus.
+    return Hits.Count > count ? Hits[Hits.Count - 1].damage : 0f;
   }
 
   private float RideJitter(string what, List<RideFrame> f, bool check = true)

@@ -6,9 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using WolfRiding.Core;
-using WolfRiding.Data;
 using WolfRiding.Gameplay;
-using WolfRiding.UI;
 
 namespace WolfRiding.Dev
 {

@@ -7,7 +7,6 @@ using HarmonyLib;
 using BepInEx;
 using Jotunn.Managers;
 using WolfRiding.Core;
-using WolfRiding.Entities;
 
 namespace WolfRiding.Dev
 {

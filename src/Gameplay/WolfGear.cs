@@ -614,6 +614,32 @@ namespace WolfRiding.Gameplay
             }
         }
 
+        /// <summary>
+        /// A world point to aim at on the left bag: the centre of its hover box. The wolf's own
+        /// position when it wears no bags.
+        /// </summary>
+        public Vector3 Kneel()
+        {
+            foreach (HoverBox box in Boxes)
+            {
+                if (_bagsPart != null && box.Target == _bagsPart.gameObject && box.Box.center.x < 0f)
+                {
+                    return box.Frame.TransformPoint(box.Box.center);
+                }
+            }
+
+            return transform.position;
+        }
+
+        /// <summary>
+        /// A world point to aim at on the wolf's left flank, behind the neck box, below the seat box
+        /// and ahead of the bag boxes, so it hovers the wolf itself.
+        /// </summary>
+        public Vector3 Flank()
+        {
+            return transform.TransformPoint(new Vector3(-0.2f, 0.8f, 0f));
+        }
+
         private static bool GUIManagerHeadless()
         {
             return GUIManager.IsHeadless();

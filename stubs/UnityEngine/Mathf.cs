@@ -1,0 +1,48 @@
+// Stand-in for UnityEngine's Mathf: float versions of System.Math plus Unity's helpers.
+using System;
+
+namespace UnityEngine;
+
+public static class Mathf
+{
+    public const float PI = (float)Math.PI;
+    public const float Deg2Rad = PI / 180f;
+    public const float Rad2Deg = 180f / PI;
+
+    public static float Abs(float f) => Math.Abs(f);
+    public static int Abs(int i) => Math.Abs(i);
+    public static float Sin(float f) => (float)Math.Sin(f);
+    public static float Cos(float f) => (float)Math.Cos(f);
+    public static float Tan(float f) => (float)Math.Tan(f);
+    public static float Asin(float f) => (float)Math.Asin(f);
+    public static float Atan(float f) => (float)Math.Atan(f);
+    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+    public static float Sqrt(float f) => (float)Math.Sqrt(f);
+    public static float Exp(float power) => (float)Math.Exp(power);
+    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+    public static float Max(float a, float b) => a > b ? a : b;
+    public static int Max(int a, int b) => a > b ? a : b;
+    public static float Min(float a, float b) => a < b ? a : b;
+    public static int Min(int a, int b) => a < b ? a : b;
+    public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+    public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+
+    public static int FloorToInt(float f) => (int)Math.Floor(f);
+
+    // Halves round to the even number, as Unity documents.
+    public static int RoundToInt(float f) => (int)Math.Round(f);
+
+    // Equal within a few float steps of the larger value.
+    public static bool Approximately(float a, float b) =>
+        Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
+
+    /// <summary>Shortest signed turn from current to target, in degrees (-180..180].</summary>
+    public static float DeltaAngle(float current, float target)
+    {
+        float d = (target - current) % 360f;
+        if (d < 0f) d += 360f;
+        return d > 180f ? d - 360f : d;
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine's Ray: an origin and a direction kept at unit length.
+namespace UnityEngine;
+
+public struct Ray
+{
+    public Vector3 origin;
+    public Vector3 direction;
+
+    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+}

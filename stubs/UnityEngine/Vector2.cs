@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine's Vector2: a texture coordinate or 2D point.
+namespace UnityEngine;
+
+public struct Vector2
+{
+    public float x;
+    public float y;
+
+    public Vector2(float x, float y) { this.x = x; this.y = y; }
+
+    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+}
