@@ -173,7 +173,7 @@ namespace WolfRiding.Example
             var done = Me.Interact(hover, false, alt);
             EngineLoop.Step();
             Console.WriteLine($"{(alt ? "Shift+E" : "E")} on {hover.name}" + (Me.IsRiding() ? ", riding" : "") +
-                              (InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer != null ? $", {InventoryGui.instance.m_currentContainer.m_name} open" : ""));
+                              (InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer != null ? $", {Lang.L(InventoryGui.instance.m_currentContainer.m_name)} open" : ""));
         }
 
         private static void Station(string prefabName, int level)
@@ -233,7 +233,7 @@ namespace WolfRiding.Example
                 inv.RemoveItem(item, take);
                 moved += take;
             }
-            Console.WriteLine($"stored {moved} {prefabName} in {container.m_name}: {container.GetInventory().NrOfItems()} items");
+            Console.WriteLine($"stored {moved} {prefabName} in {Lang.L(container.m_name)}: {container.GetInventory().NrOfItems()} items");
         }
 
         private static void Control(string[] keys)
@@ -242,7 +242,13 @@ namespace WolfRiding.Example
             var move = new Vector3((Has("right") ? 1f : 0f) - (Has("left") ? 1f : 0f), 0f, (Has("forward") ? 1f : 0f) - (Has("back") ? 1f : 0f));
             Me.SetWalk(Has("walk"));
             Me.SetControls(move, Has("attack"), Has("attack"), Has("secondary"), Has("secondary"), false, false, Has("jump"), false, Has("run"), false, false);
-            Console.WriteLine("controls: " + (keys.Length > 0 ? string.Join(" ", keys) : "none"));
+            // What the mount (or the player on foot) does with them.
+            var gear = Me.GetDoodadController() is Sadle saddle ? WolfGear.Of(saddle) : null;
+            var body = gear != null ? gear.Character : Me;
+            Console.WriteLine("controls: " + (keys.Length > 0 ? string.Join(" ", keys) : "none") + $"; {Name(body.gameObject)}" +
+                              (body.InAttack() ? " attacks," : "") + (gear != null ? $" stamina {gear.Saddle.GetStamina():0.##}," : "") +
+                              $" rising {body.GetVelocity().y:0.##} m/s, ahead {Vector3.Dot(body.GetVelocity(), body.transform.forward):0.##} m/s" +
+                              (gear != null ? $"; camera eye {GameCamera.instance.GetOffsetedEyePos() - Me.GetHeadPoint()} off the rider's head" : ""));
         }
 
         private static void Hit(float amount, string type)
@@ -270,7 +276,7 @@ namespace WolfRiding.Example
             var icon = item.GetIcon();
             Console.WriteLine(Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(item, quality, false, 1f, -1, false)));
             item.m_quality = quality;
-            Console.WriteLine($"icon: {(item.GetIcon() != null ? item.GetIcon().name : "none")}");
+            Console.WriteLine($"icon: {(item.GetIcon() != null ? item.GetIcon().name + " #" + item.GetIcon().GetInstanceID() : "none")}");
             item.m_quality = 1;
         }
 
@@ -294,7 +300,12 @@ namespace WolfRiding.Example
             Console.WriteLine($"  saddle: {(gear.Saddle.gameObject.activeSelf ? "on" : "off")}, stamina {gear.Saddle.GetStamina():0.##}/{gear.Saddle.GetMaxStamina():0.##}" +
                               (gear.IsRidden ? ", ridden" : "") + $", speed {character.GetVelocity().magnitude:0.##} m/s at {Target.transform.position}");
             var bags = gear.Bags.GetInventory();
-            Console.WriteLine($"  bags: {bags.m_width}x{bags.m_height}, {bags.NrOfItems()} items" + (gear.BagsOpen ? ", open" : ""));
+            // What the wolf's ZDO holds, read back as a fresh container would load it.
+            var saved = new Inventory("", null, bags.m_width, bags.m_height);
+            var data = gear.NView.GetZDO().GetByteArray(ZDOVars.s_items);
+            if (data != null) saved.Load(new ZPackage(data));
+            Console.WriteLine($"  bags: {bags.m_width}x{bags.m_height}, {bags.NrOfItems()} items" + (gear.BagsOpen ? ", open" : "") +
+                              $"; in the ZDO: {(saved.NrOfItems() > 0 ? string.Join(", ", saved.GetAllItems().Select(Item)) : "none")}");
             Console.WriteLine($"  appetite: x{gear.Appetite:0.###}, a meal lasts {tame.m_fedDuration:0.#} s of {gear.BaseFedDuration:0.#}" + (tame.IsHungry() ? ", hungry" : ", fed"));
             var rigid = Target.GetComponentsInChildren<MeshRenderer>(true).Where(r => r.name == "WolfRiding_Part").ToList();
             var shells = Target.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.name.StartsWith("WolfRiding_")).ToList();

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using UnityEngine;
 using WolfRiding.Example;
 using Xunit;
 
@@ -25,6 +27,23 @@ namespace WolfRiding.Tests
     {
         // What the game prints while the commands run, one command a line.
         public static string Commands(params string[] lines) => Lines(() => { foreach (var line in lines) Host.Execute(line); });
+
+        // Back to the start: on foot at the origin facing +z, panel closed, inventory empty, no
+        // creature, station or item on the ground but the player.
+        public static void Fresh()
+        {
+            var me = Player.m_localPlayer;
+            if (me.GetDoodadController() != null) me.StopDoodadControl();
+            if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+            foreach (var c in UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c != me)) ZNetScene.instance.Destroy(c.gameObject);
+            foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(d.gameObject);
+            foreach (var s in UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(s.gameObject);
+            me.GetInventory().RemoveAll();
+            me.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+            me.m_body.linearVelocity = Vector3.zero;
+            me.SetLookDir(Vector3.forward, 0f);
+            Lines(() => EngineLoop.Step());
+        }
 
         public static string Lines(Action action)
         {

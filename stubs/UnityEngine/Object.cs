@@ -43,6 +43,8 @@ namespace UnityEngine
 
         public override int GetHashCode() => _id;
 
+        public int GetInstanceID() => _id;
+
         private static bool IsNull(Object obj) => ReferenceEquals(obj, null) || obj.Destroyed;
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null);

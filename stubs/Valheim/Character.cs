@@ -199,6 +199,11 @@ public class Character : MonoBehaviour
         hit.ApplyArmor(GetBodyArmor());
         float health = GetHealth() - hit.GetTotalDamage();
         SetHealth(health);
+        // The game's floating damage number, printed.
+        var attacker = hit.GetAttacker();
+        Console.WriteLine($"DAMAGE {Utils.GetPrefabName(gameObject)} takes {hit.GetTotalDamage():0.##}" +
+                          (attacker != null ? $" from {Utils.GetPrefabName(attacker.gameObject)}" : "") +
+                          (health <= 0f ? " and dies" : $", health {health:0.##}"));
         if (health <= 0f) OnDeath();
     }
 

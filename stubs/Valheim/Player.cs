@@ -175,10 +175,10 @@ public class Player : Humanoid
         if (hover != null) hoverCreature = hover.GetComponentInParent<Character>();
     }
 
-    // E while riding gets off; otherwise the object's own Interact.
+    // E while riding gets off; otherwise (Shift+E too) the object's own Interact.
     public bool Interact(GameObject go, bool hold, bool alt)
     {
-        if (m_doodadController != null)
+        if (m_doodadController != null && !alt)
         {
             if (hold) return false;
             StopDoodadControl();

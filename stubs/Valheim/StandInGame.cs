@@ -68,6 +68,13 @@ public static class StandInGame
         var prefabs = new List<GameObject>(items);
         prefabs.Add(Chest(container));
         foreach (string station in new[] { "forge", "piece_artisanstation", "blackforge" }) prefabs.Add(Station(container, station));
+        // Extensions: one for the forge, two for the black forge.
+        foreach (var (ext, station) in new[] { ("forge_ext1", "forge"), ("blackforge_ext1", "blackforge"), ("blackforge_ext2", "blackforge") })
+        {
+            GameObject go = Prefab(container, ext, new Vector3(0.8f, 1f, 0.8f));
+            go.AddComponent<StationExtension>().m_craftingStation = prefabs.Find(p => p.name == station).GetComponent<CraftingStation>();
+            prefabs.Add(go);
+        }
         prefabs.AddRange(CreaturePrefabs.Create(container.transform));
 
         // The game's managers wake together once their prefab lists are filled in.
@@ -80,6 +87,11 @@ public static class StandInGame
         game.AddComponent<FejdStartup>();
         game.AddComponent<MessageHud>();
         game.AddComponent<InventoryGui>();
+        // The world's flat ground, its weather and the HUD.
+        game.AddComponent<ZoneSystem>();
+        game.AddComponent<EnvMan>();
+        game.AddComponent<Hud>();
+        WorldGenerator.instance = new WorldGenerator();
         game.SetActive(true);
 
         // Into the world: mods add their prefabs, then the world's ObjectDB wakes with them.

@@ -1,12 +1,14 @@
 // Stand-ins for the game's world: zones, terrain, weather, profiles, the network's object manager
-// and effects. The stand-in world is flat ground at height 0; most members here are only compiled
-// because src/Dev's world scenes need the real game.
+// and effects. The stand-in world is flat ground at height 0; most members here only serve src/Dev's
+// world scenes.
 using System;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
+
+    public void Awake() => instance = this;
 
     public float m_waterLevel = -1f;
 
@@ -36,6 +38,8 @@ public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
 
+    public void Awake() => instance = this;
+
     public bool m_debugTimeOfDay;
     public float m_debugTime;
     public string m_debugEnv = "";
@@ -44,6 +48,8 @@ public class EnvMan : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
+
+    public void Awake() => instance = this;
 
     public bool m_userHidden;
 }
