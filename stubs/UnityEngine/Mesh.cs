@@ -59,6 +59,8 @@ namespace UnityEngine
             }
         }
 
+        public int[] GetTriangles(int submesh) => (int[])Submeshes[submesh].Clone();
+
         public void SetVertices(List<Vector3> inVertices) => Vertices = inVertices.ToArray();
 
         public void SetNormals(List<Vector3> inNormals) => Normals = inNormals.ToArray();
