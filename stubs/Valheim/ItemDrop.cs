@@ -17,6 +17,13 @@ public class ItemDrop : MonoBehaviour
         if (m_nview != null && m_nview.IsValid()) Load();
     }
 
+    // The ground is flat: a dropped item that has landed stays where it landed.
+    private void FixedUpdate()
+    {
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body != null && transform.position.y <= 0f && body.linearVelocity.y <= 0f) body.linearVelocity = Vector3.zero;
+    }
+
     // The item data into the ZDO, so the item keeps it.
     public void Save()
     {
