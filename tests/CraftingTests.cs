@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Jotunn.Managers;
 using UnityEngine;
 using WolfRiding.Core;
 using WolfRiding.Example;
@@ -112,6 +113,11 @@ namespace WolfRiding.Tests
         public void UnknownCostOrStationFallsBackAndSetRebuilds()
         {
             Play.Fresh();
+            // A server sync rebuilds the recipes from the synchronized settings.
+            var saddle = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_WolfRiding_Saddle_Q1");
+            saddle.m_resources = new Piece.Requirement[0];
+            SynchronizationManager.InvokeConfigurationSynchronized();
+            Assert.Equal(4, saddle.m_resources.Length);
             try
             {
                 var o = Play.Commands("set SaddleQ1 Wood:2", "station forge 2");

@@ -28,23 +28,6 @@ public struct Quaternion
 
     public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
-    /// <summary>The shortest turn that takes the direction from onto the direction to.</summary>
-    public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-    {
-        Vector3 a = from.normalized, b = to.normalized;
-        float d = Vector3.Dot(a, b);
-        if (d < -0.999999f)
-        {
-            // Opposite directions: half a turn about any axis across them.
-            Vector3 axis = Vector3.Cross(Math.Abs(a.x) < 0.9f ? Vector3.right : Vector3.up, a);
-            return AngleAxis(180f, axis);
-        }
-        Vector3 c = Vector3.Cross(a, b);
-        var q = new Quaternion(c.x, c.y, c.z, 1f + d);
-        float n = (float)Math.Sqrt(Dot(q, q));
-        return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
-    }
-
     /// <summary>
     /// Angles in degrees (0..360) that Euler turns back into this rotation; pitch stays within
     /// ±90 and, facing straight up or down, the roll is folded into the yaw.
