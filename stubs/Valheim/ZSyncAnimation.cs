@@ -15,6 +15,4 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetBool(int hash, bool value) => m_bools[hash] = value;
 
     public float GetFloat(int hash) => m_floats.TryGetValue(hash, out float value) ? value : 0f;
-
-    public bool GetBool(int hash) => m_bools.TryGetValue(hash, out bool value) && value;
 }
