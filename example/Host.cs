@@ -39,6 +39,15 @@ namespace WolfRiding.Example
             Console.WriteLine($"config: {cfg}, {settings.Count} settings in {lines.Count(l => l.StartsWith("["))} sections, {lines.Count(l => l.StartsWith("## "))} described");
             foreach (var l in lines.Where(l => l.StartsWith("[") || settings.Contains(l))) Console.WriteLine("  " + l);
 
+            // The plugin's texts in both languages, e.g. the saddle's name and the mount's hint.
+            var language = Localization.instance.GetSelectedLanguage();
+            foreach (var l in new[] { "English", "German" })
+            {
+                Localization.instance.SetLanguage(l);
+                Console.WriteLine($"texts ({l}): {Localization.instance.Localize("$wt_saddle | $wt_barding_heavy | $wt_tt_use")}");
+            }
+            Localization.instance.SetLanguage(language);
+
             foreach (var kind in Items.Kinds)
             {
                 var prefab = Items.Prefab(kind);
