@@ -179,7 +179,7 @@ namespace WolfRiding.Example
             }
             var hover = Hovered();
             if (hover == null) { Console.WriteLine("nothing to interact with"); return; }
-            var done = Me.Interact(hover, false, alt);
+            Me.Interact(hover, false, alt);
             EngineLoop.Step();
             Console.WriteLine($"{(alt ? "Shift+E" : "E")} on {hover.name}" + (Me.IsRiding() ? ", riding" : "") +
                               (InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer != null ? $", {Lang.L(InventoryGui.instance.m_currentContainer.m_name)} open" : ""));
@@ -282,7 +282,6 @@ namespace WolfRiding.Example
             var prefab = ObjectDB.instance.GetItemPrefab(prefabName);
             if (prefab == null) { Console.WriteLine($"unknown prefab: {prefabName}"); return; }
             var item = prefab.GetComponent<ItemDrop>().m_itemData;
-            var icon = item.GetIcon();
             Console.WriteLine(Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(item, quality, false, 1f, -1, false)));
             item.m_quality = quality;
             Console.WriteLine($"icon: {(item.GetIcon() != null ? item.GetIcon().name + " #" + item.GetIcon().GetInstanceID() : "none")}");
