@@ -180,8 +180,9 @@ namespace WolfRiding.Tests
         {
             Play.Fresh();
             Play.Commands("spawn Wolf 2", "tame", "wait 3");
-            Assert.Equal(1.1f, Gear.Appetite, 3);
-            Assert.Contains("a meal lasts 545.5 s of 600, fed", Play.Commands("wait 540", "status"));
+            // Two stars draw the wolf at 1.2: 1.2^1.5 x (1 + 0.05 x 2).
+            Assert.Equal(1.446f, Gear.Appetite, 3);
+            Assert.Contains("a meal lasts 414.9 s of 600, fed", Play.Commands("wait 405", "status"));
             Assert.Contains(", hungry", Play.Commands("wait 10", "status"));
         }
 

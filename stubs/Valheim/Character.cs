@@ -122,6 +122,7 @@ public class Character : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.GetZDO().Set(ZDOVars.s_level, Mathf.Max(1, level));
         SetHealth(GetMaxHealth());
+        GetComponentInChildren<LevelEffects>()?.SetupLevelVisualization(GetLevel());
     }
 
     // Each level adds the base health once more, unless a maximum was set outright.

@@ -56,6 +56,10 @@ public static class CreaturePrefabs
         go.AddComponent<Tameable>().m_fedDuration = 600f;
         go.AddComponent<ZSyncAnimation>();
         WolfBody.Build(go);
+        // One star draws the wolf a tenth larger, two stars a fifth.
+        LevelEffects levels = go.transform.Find("Visual").gameObject.AddComponent<LevelEffects>();
+        levels.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.1f });
+        levels.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.2f });
         return go;
     }
 
