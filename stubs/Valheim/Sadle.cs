@@ -28,7 +28,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
 
     public ZNetView m_nview;
     public Character m_character;
-    public Tameable m_tambable;
+    public Tameable m_tameable;
     public Speed m_speed;
 
     private bool m_haveValidUser;
@@ -40,7 +40,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public void Awake()
     {
         m_character = GetComponentInParent<Character>();
-        m_tambable = GetComponentInParent<Tameable>();
+        m_tameable = GetComponentInParent<Tameable>();
         m_nview = GetComponentInParent<ZNetView>();
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<long>("RequestControl", RPC_RequestControl);
@@ -205,7 +205,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         }
         else if (Time.time - m_lastStaminaUse > 1f)
         {
-            bool hungry = m_tambable != null && m_tambable.IsHungry();
+            bool hungry = m_tameable != null && m_tameable.IsHungry();
             SetStamina(GetStamina() + (hungry ? m_staminaRegenHungry : m_staminaRegen) * dt);
         }
     }
