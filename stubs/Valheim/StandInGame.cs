@@ -32,11 +32,11 @@ public static class StandInGame
     };
 
     // The game's own words for the labels and pieces the stand-in shows.
-    private static readonly (string Key, string English)[] Words =
+    private static readonly (string Key, string English, string German)[] Words =
     {
-        ("item_saddlelox", "Lox saddle"), ("item_wolf_bite", "Bite"), ("item_wolf_bite2", "Bite"),
-        ("piece_chestwood", "Chest"), ("item_quality", "Quality"), ("item_weight", "Weight"),
-        ("item_crafter", "Crafted by"), ("inventory_slash", "Slash"), ("msg_inuse", "It is in use."),
+        ("item_saddlelox", "Lox saddle", "Loxsattel"), ("item_wolf_bite", "Bite", "Biss"), ("item_wolf_bite2", "Bite", "Biss"),
+        ("piece_chestwood", "Chest", "Truhe"), ("item_quality", "Quality", "Qualität"), ("item_weight", "Weight", "Gewicht"),
+        ("item_crafter", "Crafted by", "Hergestellt von"), ("inventory_slash", "Slash", "Hieb"), ("msg_inuse", "It is in use.", "Wird gerade benutzt."),
     };
 
     // The game starting into the world "main", after the plugins have loaded.
@@ -62,8 +62,10 @@ public static class StandInGame
             prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_slash = 20f;
             items.Add(prefab);
         }
-        foreach (var word in Words) words[word.Key] = word.English;
+        var german = new Dictionary<string, string>();
+        foreach (var word in Words) { words[word.Key] = word.English; german[word.Key] = word.German; }
         Localization.instance.AddWords("English", words);
+        Localization.instance.AddWords("German", german);
 
         var prefabs = new List<GameObject>(items);
         prefabs.Add(Chest(container));
