@@ -75,7 +75,7 @@ namespace WolfRiding.Dev
                 Bounds plainBody = BodyBounds(plain.Character);
                 Bounds plainTack = BakedBounds(Space(plain.Character), AllTackRenderers(plain));
                 float plainSeat = Space(plain.Character).MultiplyPoint3x4(plain.Saddle.m_attachPoint.position).y;
-                List<Vector3> plainBoxes = plain.Boxes.Select(box => box.Target.transform.position).ToList();
+                List<Vector3> plainBoxes = plain.Boxes.Select(box => Space(plain.Character).MultiplyPoint3x4(box.Frame.TransformPoint(box.Box.center))).ToList();
 
                 foreach (var (stars, gear) in scene.Wolves)
                 {

@@ -755,7 +755,11 @@ namespace WolfRiding.Gameplay
                 DropPiece(kind, quality, crafter, crafterId, player.transform.position + Vector3.up, Vector3.zero);
             }
 
-            player.Message(MessageHud.MessageType.Center, Lang.T("wt_msg_already", Tameable.GetHoverName(), Lang.Name(Kind, Quality)));
+            // Only a wolf seen wearing tack explains the return; an unknown kind or a lost owner has no message.
+            if (Kind != TackKind.None)
+            {
+                player.Message(MessageHud.MessageType.Center, Lang.T("wt_msg_already", Tameable.GetHoverName(), Lang.Name(Kind, Quality)));
+            }
         }
 
         public void RequestUnequip(Humanoid user)
