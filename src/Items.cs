@@ -10,7 +10,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using WolfRiding.Core;
 using WolfRiding.Visual;
-using CoreRules = WolfRiding.Core.TackRules;
 
 namespace WolfRiding
 {
@@ -176,11 +175,11 @@ namespace WolfRiding
 
             // The pickup collider, fitted to the model's meshes on its child renderers.
             var box = LocalBounds(root, visual);
-            var col2 = prefab.AddComponent<BoxCollider>();
-            col2.center = box.center;
+            var pickup = prefab.AddComponent<BoxCollider>();
+            pickup.center = box.center;
             // The floor keeps a flat or tiny model grabbable, e.g. a 0.02 m tall mesh still gets a
             // 0.10 m box.
-            col2.size = Vector3.Max(box.size, new Vector3(0.15f, 0.10f, 0.15f));
+            pickup.size = Vector3.Max(box.size, new Vector3(0.15f, 0.10f, 0.15f));
 
             // Every child takes the prefab's layer, not just the top object.
             SetLayer(visual, prefab.layer);
@@ -256,7 +255,7 @@ namespace WolfRiding
 
         internal static string Describe(TackKind k, int q, bool crafting)
         {
-            var s = CoreRules.For(k, q, Cfg.Current);
+            var s = TackRules.For(k, q, Cfg.Current);
             var t = new StringBuilder();
             if (s.Rideable)
             {
@@ -273,8 +272,8 @@ namespace WolfRiding
                 t.Append('\n').Append(Lang.T("wt_tt_fire"));
             if (s.BagSlots > 0)
                 t.Append('\n').Append(Lang.T("wt_tt_bags", s.BagSlots));
-            if (CoreRules.IsCombo(k))
-                t.Append("\n\n").Append(Lang.T("wt_tt_bind", Lang.L("$" + Lang.Token(CoreRules.BardingPart(k)))));
+            if (TackRules.IsCombo(k))
+                t.Append("\n\n").Append(Lang.T("wt_tt_bind", Lang.L("$" + Lang.Token(TackRules.BardingPart(k)))));
             t.Append("\n\n").Append(Lang.T("wt_tt_use"));
 
             // Quality 4 is the last, so it gets no next-station line.
@@ -323,7 +322,7 @@ namespace WolfRiding
                     var k = KindOf(item);
                     if (k == TackKind.None) return;
                     // A war harness is shown at quality 3 or better.
-                    var q = CoreRules.IsCombo(k) ? Math.Max(qualityLevel, 3) : qualityLevel;
+                    var q = TackRules.IsCombo(k) ? Math.Max(qualityLevel, 3) : qualityLevel;
                     __result += "\n" + Describe(k, q, crafting);
                 }
                 catch (Exception e) { WolfRidingPlugin.Log.LogWarning("Tooltip: " + e.Message); }

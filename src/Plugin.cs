@@ -339,10 +339,10 @@ namespace WolfRiding
             var prefab = Items.Prefab(part);
             // A missing prefab or inventory yields an empty list, not an error.
             if (prefab == null || inv == null) return qualities;
-            var names = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            var name = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             // Items are compared by their shared name, so a renamed prefab with the same token
             // still counts.
-            foreach (var i in inv.GetAllItems()) if (i.m_shared.m_name == names) qualities.Add(i.m_quality);
+            foreach (var i in inv.GetAllItems()) if (i.m_shared.m_name == name) qualities.Add(i.m_quality);
             return qualities;
         }
 
@@ -361,7 +361,7 @@ namespace WolfRiding
             {
                 for (var q = 1; q <= 4; q++)
                 {
-                    var station = StationFor(q, out var level);
+                    var station = StationFor(q, out _);
                     // An empty name means no station for that quality, or none found.
                     StationNames[q - 1] = station != null ? station.m_name : "";
                 }

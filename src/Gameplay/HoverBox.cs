@@ -14,12 +14,12 @@ internal sealed class HoverBox
         if (Target == null || Frame == null || !Target.activeInHierarchy) return -1f;
         var m = Frame.worldToLocalMatrix;
         Vector3 d = m.MultiplyVector(world.direction);
-        float ld = d.magnitude;
+        float scale = d.magnitude;
         // A degenerate scale would make the later division blow up, so it counts as a miss.
-        if (ld < 1e-6f) return -1f;
+        if (scale < 1e-6f) return -1f;
         var r = new Ray(m.MultiplyPoint3x4(world.origin), d);
-        // Ray normalizes d, so ht is in local units; dividing by ld converts it to world distance
+        // Ray normalizes d, so distance is in local units; dividing by scale converts it to world distance
         // along the view ray.
-        return Box.IntersectRay(r, out float ht) ? ht / ld : -1f;
+        return Box.IntersectRay(r, out float distance) ? distance / scale : -1f;
     }
 }

@@ -8,7 +8,7 @@ namespace WolfRiding.Gameplay
         public const string RpcEquip = "WT_Equip";
         public const string RpcUnequip = "WT_Unequip";
         public const string RpcReturn = "WT_Return";
-        public const string RpcMessage = "WT_" + "Message";
+        public const string RpcMessage = "WT_Message";
 
         /// <summary>
         /// Hashed ZDO keys. Renaming a string makes gear already saved on wolves unreadable.

@@ -111,10 +111,10 @@ namespace WolfRiding.Gameplay
                 // Level 1 counts as zero. Example: a level 3 tame that is a level 2 wolfborn gives
                 // 2 + 1 = 3.
                 int tame = Character != null ? Mathf.Max(0, Character.GetLevel() - 1) : 0;
-                int verse = 0;
+                int wolfborn = 0;
                 if (_wolfborn != null && _wolfbornLevel != null && _wolfbornLevel.GetValue(_wolfborn) is int level)
-                    verse = Mathf.Max(0, level - 1);
-                return tame + verse;
+                    wolfborn = Mathf.Max(0, level - 1);
+                return tame + wolfborn;
             }
         }
 
@@ -234,18 +234,18 @@ namespace WolfRiding.Gameplay
             // The Tameable's own saddle logic is pointed at the Sadle BuildSaddle just made, so
             // BuildSaddle has to run first.
             t.m_saddle = Saddle;
-            var sadleItem = Items.Prefab(TackKind.Saddle);
-            if (sadleItem != null) t.m_saddleItem = sadleItem.GetComponent<ItemDrop>();
+            var saddleItem = Items.Prefab(TackKind.Saddle);
+            if (saddleItem != null) t.m_saddleItem = saddleItem.GetComponent<ItemDrop>();
             // OnDeath drops the worn piece itself, keeping its quality and crafter.
             t.m_dropSaddleOnDeath = false;
 
             Character.m_onDeath += OnDeath;
 
             // Registered once per wolf, since Attach never fits the same wolf twice.
-            NView.Register<ZPackage>("WT_Equip", RPC_Equip);
-            NView.Register<Vector3>("WT_Unequip", RPC_Unequip);
-            NView.Register<ZPackage>("WT_Return", RPC_Return);
-            NView.Register<string>("WT_Message", RPC_Message);
+            NView.Register<ZPackage>(Keys.RpcEquip, RPC_Equip);
+            NView.Register<Vector3>(Keys.RpcUnequip, RPC_Unequip);
+            NView.Register<ZPackage>(Keys.RpcReturn, RPC_Return);
+            NView.Register<string>(Keys.RpcMessage, RPC_Message);
 
             All.Add(this);
         }
@@ -282,9 +282,9 @@ namespace WolfRiding.Gameplay
             s.m_staminaRegen = 1f;
             s.m_staminaRegenHungry = 0.5f;
 
-            Sadle runnerSadle = LoxSaddle();
+            Sadle loxSaddle = LoxSaddle();
             // Drown effects are only copied when the Lox prefab and its saddle exist.
-            if (runnerSadle != null) s.m_drownEffects = runnerSadle.m_drownEffects;
+            if (loxSaddle != null) s.m_drownEffects = loxSaddle.m_drownEffects;
 
             var wolfTrophy = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("TrophyWolf") : null;
             if (wolfTrophy != null) s.m_mountIcon = wolfTrophy.GetComponent<ItemDrop>().m_itemData.GetIcon();
@@ -601,7 +601,7 @@ namespace WolfRiding.Gameplay
                     new Bounds(new Vector3(-0.27f, 0.87f, -0.45f), new Vector3(0.16f, 0.34f, 0.38f))));
             }
 
-            if (TackRules.BardingOf(kind) != 0)
+            if (TackRules.BardingOf(kind) != Barding.None)
             {
                 _bardingPart = TackPart.Create(this, TackPart.Role.Barding);
                 Boxes.Add(new HoverBox(_bardingPart.gameObject, Rig.Frame("Neck", "WolfRiding_Neck"),
@@ -689,7 +689,7 @@ namespace WolfRiding.Gameplay
             // The item leaves the inventory before the owner decides. A refusal sends it back
             // through WT_Return.
             user.GetInventory().RemoveItem(item, 1);
-            NView.InvokeRPC("WT_Equip", pkg);
+            NView.InvokeRPC(Keys.RpcEquip, pkg);
             user.Message(MessageHud.MessageType.Center, Lang.T("wt_msg_on", Tameable.GetHoverName(), Lang.Name(kind, item.m_quality)));
             return true;
         }
@@ -699,7 +699,7 @@ namespace WolfRiding.Gameplay
             if (!NView.IsOwner())
             {
                 // The package is still unread, so it goes back whole.
-                NView.InvokeRPC(sender, "WT_Return", pkg);
+                NView.InvokeRPC(sender, Keys.RpcReturn, pkg);
                 return;
             }
 
@@ -713,7 +713,7 @@ namespace WolfRiding.Gameplay
             if (Kind != TackKind.None || !Enum.IsDefined(typeof(TackKind), kind) || kind == 0)
             {
                 pkg.SetPos(0);
-                NView.InvokeRPC(sender, "WT_Return", pkg);
+                NView.InvokeRPC(sender, Keys.RpcReturn, pkg);
                 return;
             }
 
@@ -790,7 +790,7 @@ namespace WolfRiding.Gameplay
             }
 
             // The user's position lets the dropped piece be pushed toward them.
-            NView.InvokeRPC("WT_Unequip", user.transform.position);
+            NView.InvokeRPC(Keys.RpcUnequip, user.transform.position);
         }
 
         private void RPC_Unequip(long sender, Vector3 userPoint)
@@ -808,7 +808,7 @@ namespace WolfRiding.Gameplay
 
             if (BagsOpen)
             {
-                NView.InvokeRPC(sender, "WT_Message", "wt_msg_bags_open");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "wt_msg_bags_open");
                 return;
             }
 
@@ -816,13 +816,13 @@ namespace WolfRiding.Gameplay
             ReloadBags();
             if (TackRules.HasBags(kind) && Bags != null && Bags.GetInventory().NrOfItems() > 0)
             {
-                NView.InvokeRPC(sender, "WT_Message", "wt_msg_bags_full");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "wt_msg_bags_full");
                 return;
             }
 
             if (HasRider())
             {
-                NView.InvokeRPC(sender, "WT_Message", "wt_msg_ridden");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "wt_msg_ridden");
                 return;
             }
 
@@ -834,7 +834,7 @@ namespace WolfRiding.Gameplay
             Clear();
             DropPiece(kind, quality, crafter, crafterId, transform.TransformPoint(Tameable.m_dropSaddleOffset), userPoint - transform.position);
             // Uses the form key|token, which RPC_Message splits apart.
-            NView.InvokeRPC(sender, "WT_Message", "wt_msg_off|" + Lang.Token(kind));
+            NView.InvokeRPC(sender, Keys.RpcMessage, "wt_msg_off|" + Lang.Token(kind));
         }
 
         private void RPC_Message(long sender, string text)
