@@ -153,7 +153,7 @@ namespace WolfRiding.Visual
 
         private static Build Compose(RestBody rest, TackKind kind, int quality)
         {
-            Build build = new Build { Rest = rest, M = Mats.For(quality), Q = quality };
+            Build build = new Build { Rest = rest, Materials = Mats.For(quality), Quality = quality };
             bool ride = TackRules.IsRideable(kind);
             bool bags = TackRules.HasBags(kind);
             Barding bard = TackRules.BardingOf(kind);
@@ -184,8 +184,8 @@ namespace WolfRiding.Visual
             {
                 Name = "Coat",
                 Offset = 0.024f,
-                Mat = b.M.Cloth,
-                Hem = b.M.Strap,
+                Mat = b.Materials.Cloth,
+                Hem = b.Materials.Strap,
                 HemDepth = 0.03f,
                 UvTiles = 5f,
                 Include = v =>
@@ -215,7 +215,7 @@ namespace WolfRiding.Visual
         private static void Saddle(Build b, Barding bard)
         {
             RestBody r = b.Rest;
-            TierMats m = b.M;
+            TierMats m = b.Materials;
             // With barding the pad has to clear the coat's 0.024 offset, hence 0.036.
             float padLift = bard != Barding.None ? 0.036f : 0.024f;
             b.Shells.Add(new Shell
@@ -347,7 +347,7 @@ namespace WolfRiding.Visual
         private static void Bags(Build b, bool ride, Barding bard)
         {
             RestBody r = b.Rest;
-            TierMats m = b.M;
+            TierMats m = b.Materials;
             // Clearance grows with barding so bags and band sit outside the coat, studs or plates.
             float clear = bard == Barding.Heavy ? 0.07f : bard == Barding.Light ? 0.045f : 0.025f;
 
@@ -377,9 +377,9 @@ namespace WolfRiding.Visual
                 Vector3 flank = Surf(r, BagZ, side * 96f, out _, 0.24f);
                 // Size grows with quality. For example, Q 1 gives 0.11 × 0.265 × 0.32 and Q 4
                 // gives 0.14 × 0.31 × 0.38.
-                float width = 0.1f + 0.01f * b.Q;
-                float height = 0.25f + 0.015f * b.Q;
-                float length = 0.3f + 0.02f * b.Q;
+                float width = 0.1f + 0.01f * b.Quality;
+                float height = 0.25f + 0.015f * b.Quality;
+                float length = 0.3f + 0.02f * b.Quality;
                 // The bag's inner face sits `clear` outside the flank, with its top 0.1 below the
                 // back line. The tilt leans the bottom outward by 6°.
                 Vector3 centre = new Vector3(flank.x + side * (clear + width * 0.5f), top - 0.1f - height * 0.5f, BagZ);
@@ -419,7 +419,7 @@ namespace WolfRiding.Visual
         private static void Plates(Build b, bool ride, bool bags)
         {
             RestBody r = b.Rest;
-            TierMats m = b.M;
+            TierMats m = b.Materials;
 
             // This places 11 lames from z 0.4 to -0.65. Each is 0.12 long on a 0.105 step, so
             // neighbours overlap by 0.015.
@@ -524,7 +524,7 @@ namespace WolfRiding.Visual
                 placed.Add(p);
                 // The stud centre is 0.034 out, 0.01 past the coat, so with radius 0.013 it sits
                 // part-way into the cloth. Each stud rides its vertex's bone.
-                MeshKit.Sphere(b.On(bone, b.M.Metal), p + r.Normals[v] * 0.034f, 0.013f, 8, 5);
+                MeshKit.Sphere(b.On(bone, b.Materials.Metal), p + r.Normals[v] * 0.034f, 0.013f, 8, 5);
             }
         }
 
@@ -687,15 +687,15 @@ namespace WolfRiding.Visual
                 for (int j = 0; j + 1 < cols; j++)
                 {
                     int a = idx[i, j];
-                    int bb = idx[i, j + 1];
+                    int b = idx[i, j + 1];
                     int c = idx[i + 1, j + 1];
                     int d = idx[i + 1, j];
                     Vector3 winding = Vector3.Cross(p[i, j + 1] - p[i, j], p[i + 1, j + 1] - p[i, j]);
                     Vector3 facing = mb.Normals[a] + mb.Normals[c];
                     // Each quad is wound to agree with its vertex normals, so its front faces the
                     // same way.
-                    if (Vector3.Dot(winding, facing) >= 0f) mb.Quad(a, bb, c, d);
-                    else mb.Quad(a, d, c, bb);
+                    if (Vector3.Dot(winding, facing) >= 0f) mb.Quad(a, b, c, d);
+                    else mb.Quad(a, d, c, b);
                 }
             }
         }
@@ -947,8 +947,8 @@ namespace WolfRiding.Visual
         private sealed class Build
         {
             public RestBody Rest;
-            public TierMats M;
-            public int Q;
+            public TierMats Materials;
+            public int Quality;
             public readonly Dictionary<string, PartSet> Rigid = new Dictionary<string, PartSet>();
             public readonly List<Shell> Shells = new List<Shell>();
 
