@@ -23,8 +23,8 @@ namespace WolfRiding.Dev
             Humanoid h = ch as Humanoid;
             Tameable tame = p.GetComponent<Tameable>();
             MonsterAI mai = p.GetComponent<MonsterAI>();
-            UnityEngine.CapsuleCollider cap = p.GetComponent<UnityEngine.CapsuleCollider>();
-            UnityEngine.Rigidbody rig = p.GetComponent<UnityEngine.Rigidbody>();
+            CapsuleCollider cap = p.GetComponent<CapsuleCollider>();
+            Rigidbody body = p.GetComponent<Rigidbody>();
             _report.Add(string.Format(
                 "CREATURE {0} '{1}' type {2} scale {3:0.00} hp {4} speed {5} walk {6} run {7} turn {8}/{9} acc {10} ",
                 name, ch != null ? ch.m_name : null, ch?.GetType().Name, p.transform.localScale.x,
@@ -33,7 +33,7 @@ namespace WolfRiding.Dev
                 "jump {0} fwd {1} jumpStam {2} swim {3} {4} depth {5} mass {6} cap r {7:0.00} h {8:0.00} c {9} ",
                 ch?.m_jumpForce, ch?.m_jumpForceForward, ch?.m_jumpStaminaUsage,
                 ch?.m_canSwim, ch?.m_swimSpeed, ch?.m_swimDepth,
-                rig?.mass, cap?.radius, cap?.height, cap?.center) + string.Format(
+                body?.mass, cap?.radius, cap?.height, cap?.center) + string.Format(
                 "faction {0} dmgMods {1}/{2}/{3}/{4}/{5}/{6}",
                 ch?.m_faction, ch?.m_damageModifiers.m_blunt, ch?.m_damageModifiers.m_slash,
                 ch?.m_damageModifiers.m_pierce, ch?.m_damageModifiers.m_fire,
@@ -107,8 +107,8 @@ namespace WolfRiding.Dev
             // level and resources print as empty or "-".
             Recipe rec = ObjectDB.instance.m_recipes.FirstOrDefault(x =>
                 x != null && x.m_item != null && x.m_item.name == name);
-            string res = rec == null ? "-" : string.Join(",", rec.m_resources.Select(q =>
-                string.Format("{0}:{1}+{2}", q.m_resItem?.name, q.m_amount, q.m_amountPerLevel)));
+            string res = rec == null ? "-" : string.Join(",", rec.m_resources.Select(req =>
+                string.Format("{0}:{1}+{2}", req.m_resItem?.name, req.m_amount, req.m_amountPerLevel)));
             _report.Add(string.Format(
                 "ITEM {0} '{1}' type {2} weight {3} q {4} armor {5}+{6} move {7} dur {8}+{9} value {10} set {11} ",
                 name, d.m_name, d.m_itemType, d.m_weight, d.m_maxQuality, d.m_armor,

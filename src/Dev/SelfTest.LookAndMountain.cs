@@ -308,7 +308,7 @@ namespace WolfRiding.Dev {
                         apply.Invoke(wb, null);
                     } else _report.Add("Wolfborn: no wolfLevel/ApplyVisuals to test levels");
                 }
-                var climb = 0f; var high = 0f; var jumps = 0;
+                var length = 0f; var high = 0f; var jumps = 0;
                 // There are three attempts, each restarting from the same point at rest with full
                 // stamina.
                 for (var attempt = 0; attempt < 3; attempt++) {
@@ -351,7 +351,7 @@ namespace WolfRiding.Dev {
                     // A short first attempt is dropped from the means, but a short later attempt
                     // still counts.
                     if (lenA < 3f && attempt == 0) { _report.Add($"  (#{attempt} not at a run, left out)"); continue; }
-                    climb += lenA; high += Mathf.Max(0, highA); jumps++;
+                    length += lenA; high += Mathf.Max(0, highA); jumps++;
                     // settled back on the ground, keeping the facing, before the next try
                     t0 = Time.time;
                     // With 0.6 s of no input, the wolf lands and stands still facing the heading
@@ -364,8 +364,8 @@ namespace WolfRiding.Dev {
                 }
                 // Max(1, jumps) keeps the mean at 0 instead of dividing by zero when no jump
                 // counted.
-                leaps.Add((kind, climb / Mathf.Max(1, jumps), high / Mathf.Max(1, jumps)));
-                _report.Add($"LEAP {kind} mean: {climb / Mathf.Max(1, jumps):0.00} m long, {high / Mathf.Max(1, jumps):0.00} m high");
+                leaps.Add((kind, length / Mathf.Max(1, jumps), high / Mathf.Max(1, jumps)));
+                _report.Add($"LEAP {kind} mean: {length / Mathf.Max(1, jumps):0.00} m long, {high / Mathf.Max(1, jumps):0.00} m high");
                 player.StopDoodadControl();
                 yield return new WaitForSecondsRealtime(0.5f);
                 g.NView.Destroy();

@@ -180,22 +180,22 @@ public partial class SelfTest : MonoBehaviour
     // Each sample is measured against where it would be if the path between its neighbours went on
     // at a steady rate, weighted by the measured frame times on either side.
     var jolt = new List<float>();    // mm of the camera's centre off the straight line between its neighbours
-    var dolt = new List<float>();    // degrees of its aim off a straight turn
+    var turnJolt = new List<float>();    // degrees of its aim off a straight turn
     var riderShake = new List<float>(); // the rider's body: a frame ago stepped into its own saddle's space,
                                         // where a step of the mount paints the body its distance again
     var mountShake = new List<float>(); // the base's own curve
     // Each sample needs a neighbour on both sides, so the first and last frames are never judged.
     for (var i = 1; i + 1 < f.Count; i++)
     {
-      var du = f[i].Dt;     // time since the sample drawn before
-      var dn = f[i + 1].Dt; // time until the one after
+      var before = f[i].Dt;    // time since the sample drawn before
+      var after = f[i + 1].Dt; // time until the one after
       // A zero frame time would give no usable weighting, and two zeros would divide by zero in
       // Mid.
-      if (du <= 0f || dn <= 0f) { continue; }
+      if (before <= 0f || after <= 0f) { continue; }
       // where the centre stands a frame on, but reached in the time the step actually took
-      Vector3 Mid(Vector3 p0, Vector3 p2) => p0 + (p2 - p0) * (du / (du + dn));
+      Vector3 Mid(Vector3 p0, Vector3 p2) => p0 + (p2 - p0) * (before / (before + after));
       jolt.Add((f[i].Cam - Mid(f[i - 1].Cam, f[i + 1].Cam)).magnitude * 1000f);
-      dolt.Add(Quaternion.Angle(f[i].CamRot, Quaternion.Slerp(f[i - 1].CamRot, f[i + 1].CamRot, du / (du + dn))));
+      turnJolt.Add(Quaternion.Angle(f[i].CamRot, Quaternion.Slerp(f[i - 1].CamRot, f[i + 1].CamRot, before / (before + after))));
       // a frame ago measured in the space the wolf is in now — what is left now, not the constant offset
       var a = Quaternion.Inverse(Quaternion.LookRotation(f[i].Fwd, f[i].Up));
       var b = Quaternion.Inverse(Quaternion.LookRotation(f[i - 1].Fwd, f[i - 1].Up));
@@ -206,8 +206,8 @@ public partial class SelfTest : MonoBehaviour
     }
     // The 0.01 s floor keeps a recording whose frames share one time from dividing by zero.
     var rate = f.Count / Mathf.Max(0.01f, f[f.Count - 1].T - f[0].T);
-    _report.Add($"jitter {what}: {f.Count} frames at {rate:0} fps; camera jolt rms {Rms(jolt):0.0} mm (95% {P95(jolt):0.0}), turn jolt {Rms(dolt):0.00}°, rider on the back moves {Rms(riderShake):0.0} mm a frame (95% {P95(riderShake):0.0}), wolf jolt {Rms(mountShake):0.0} mm");
-    _lastTurn = Rms(dolt);
+    _report.Add($"jitter {what}: {f.Count} frames at {rate:0} fps; camera jolt rms {Rms(jolt):0.0} mm (95% {P95(jolt):0.0}), turn jolt {Rms(turnJolt):0.00}°, rider on the back moves {Rms(riderShake):0.0} mm a frame (95% {P95(riderShake):0.0}), wolf jolt {Rms(mountShake):0.0} mm");
+    _lastTurn = Rms(turnJolt);
 
     // The hips, read off the armature that the player animates: how far the rider
     // stands over the saddle.
@@ -223,15 +223,15 @@ public partial class SelfTest : MonoBehaviour
       if (check) { Check(hi - _seatedHip < 0.05f, $"hips {what}: the rider stays in the saddle (rises {(hi - _seatedHip) * 100:0.0} cm over the seated pose)"); }
       if (what.Contains("seated")) { _seatedHip = mid; }
     }
-    var at = what.Contains("seated");
+    var seated = what.Contains("seated");
     // Seated runs get the fixed 3 mm limit. Other runs get 10 % over the foot baseline, never
     // below 3 mm; a baseline of 4 mm gives 4.4 mm.
-    var footLimit = at ? 3f : Mathf.Max(3f, _footJolt * 1.1f);
-    var footTurn = at ? 0.1f : Mathf.Max(0.1f, _footTurn * 1.1f);
+    var footLimit = seated ? 3f : Mathf.Max(3f, _footJolt * 1.1f);
+    var footTurn = seated ? 0.1f : Mathf.Max(0.1f, _footTurn * 1.1f);
     if (check)
     {
-      Check(Rms(jolt) < footLimit && Rms(dolt) < footTurn,
-        $"jitter {what}: the picture stays still (camera jolt {Rms(jolt):0.0} mm, limit {footLimit:0.0}; turn {Rms(dolt):0.00}°, limit {footTurn:0.00})");
+      Check(Rms(jolt) < footLimit && Rms(turnJolt) < footTurn,
+        $"jitter {what}: the picture stays still (camera jolt {Rms(jolt):0.0} mm, limit {footLimit:0.0}; turn {Rms(turnJolt):0.00}°, limit {footTurn:0.00})");
     }
     return Rms(jolt);
   }

@@ -17,11 +17,11 @@ namespace WolfRiding.Dev
             // The ownership steps below only mean something on a client that is not the server.
             Check(!ZNet.instance.IsServer(), "this client is not the server");
 
-            var srv = ObjectDB.instance.m_recipes
+            var serverRecipe = ObjectDB.instance.m_recipes
                 .FirstOrDefault(x => x != null && x.name == "Recipe_WolfRiding_Saddle_Q1");
             // A missing recipe reads "-", otherwise each entry is "Name:amount", joined by commas.
-            string resText = srv == null ? "-" : string.Join(",", srv.m_resources
-                .Select(q => q.m_resItem.name + ":" + q.m_amount)); // server config sync
+            string resText = serverRecipe == null ? "-" : string.Join(",", serverRecipe.m_resources
+                .Select(req => req.m_resItem.name + ":" + req.m_amount)); // server config sync
             Check(resText == ServerSaddleRecipe,
                 "the server's saddle recipe reached the client (must be Wood:3) = " + resText);
 
@@ -37,7 +37,7 @@ namespace WolfRiding.Dev
             // been checked.
             if (_testHarmony == null) _testHarmony = new HarmonyLib.Harmony("zap.wolfriding.selftest");
             _testHarmony.Patch(HarmonyLib.AccessTools.Method(typeof(ZDOMan), "ReleaseNearbyZDOS"),
-                prefix: new HarmonyLib.HarmonyMethod(typeof(WolfRiding.Dev.SelfTest), "HoldOwners"));
+                prefix: new HarmonyLib.HarmonyMethod(typeof(SelfTest), nameof(HoldOwners)));
             _holdOwners = true;
 
             var server = ZNet.instance.GetServerPeer()?.m_uid ?? 0;
@@ -149,7 +149,7 @@ namespace WolfRiding.Dev
             if (_testHarmony != null) return;
             _testHarmony = new HarmonyLib.Harmony("zap.wolfriding.selftest");
             _testHarmony.Patch(HarmonyLib.AccessTools.Method(typeof(Character), "RPC_Damage"),
-                postfix: new HarmonyLib.HarmonyMethod(typeof(WolfRiding.Dev.SelfTest), nameof(WolfRiding.Dev.SelfTest.RecordHit)) { priority = 0 });
+                postfix: new HarmonyLib.HarmonyMethod(typeof(SelfTest), nameof(RecordHit)) { priority = 0 });
         }
 
         static void RecordHit(Character __instance, HitData hit)

@@ -43,7 +43,7 @@ namespace WolfRiding.Dev
                 CraftingStation s = prefab != null ? prefab.GetComponent<CraftingStation>() : null;
                 _report.Add("STATION " + name + ": " + (s == null ? "missing" : s.m_name + " range " + s.m_rangeBuild));
             }
-            // [WOLF_MAT_AUDIT] Alle Item-Namen nach Materialwörtern filtern.
+            // Alle Item-Namen nach Materialwörtern filtern.
             List<string> allItems = ObjectDB.instance.m_items.Where(i => i != null).Select(i => i.name).OrderBy(n => n).ToList();
             string[] mats = { "hide", "pelt", "leather", "metal", "iron", "silver", "flametal", "sinew", "scale",
                 "carapace", "linen", "thread", "eitr", "feather", "bone", "chitin", "obsidian", "gland", "fang",
@@ -163,7 +163,7 @@ namespace WolfRiding.Dev
         {
             Player player = Player.m_localPlayer;
             yield return StartCoroutine(Scene(player));
-            // [WOLF_BAGS] Q2, linke Tasche.
+            // Q2, linke Tasche.
             WolfGear gear = TameWolf(_spot, 0f, "Wolf");
             yield return new WaitForSecondsRealtime(1f);
             // Quality 2 bags are expected to give the 3×3 inventory checked next.

@@ -96,7 +96,7 @@ namespace WolfRiding.Dev
             yield return new WaitForSecondsRealtime(1f);
 
             // boars to bite, in front of the wolf
-            var boar = new List<Character>();
+            var boars = new List<Character>();
             foreach (var side in new[] { -0.3f, 0.3f })
             {
                 // The boars stand 1.6 m ahead and 0.3 m to each side, where bite and lunge can
@@ -108,7 +108,7 @@ namespace WolfRiding.Dev
                 // 5000 health keeps both boars alive through every bite, lunge and measured hit.
                 spawned.SetMaxHealth(5000f);
                 spawned.SetHealth(5000f);
-                boar.Add(spawned);
+                boars.Add(spawned);
             }
             yield return new WaitForSecondsRealtime(0.4f);
 
@@ -149,15 +149,15 @@ namespace WolfRiding.Dev
             Check(normal.Count > 0, "the bite hits a boar");
             Check(lunge.Count > 0, "the lunge hits a boar");
 
-            var dummy = boar[0];
+            var dummy = boars[0];
             dummy.GetComponent<BaseAI>()?.SetAlerted(true);
             // Setting m_heavyUntil into the future makes the next measured hit count as a lunge.
             // The ratio b / a must be 1.5 within 0.01, e.g. 20 → 30.
-            float A() => Measure(p, wolf, dummy, false);
+            float MeasureBite() => Measure(p, wolf, dummy, false);
             wolf.m_heavyUntil = 0f;
-            var a = A();
+            var a = MeasureBite();
             wolf.m_heavyUntil = Time.time + 1f;
-            var b = A();
+            var b = MeasureBite();
             // Reset so later hits are normal bites again.
             wolf.m_heavyUntil = 0f;
             Check(a > 0f && Mathf.Abs(b / a - 1.5f) < 0.01f, $"the lunge hits 50 % harder ({a:0.0} → {b:0.0})");
@@ -183,12 +183,12 @@ namespace WolfRiding.Dev
             // way.
             Check(maxMove < 0.05f && (drift < 1f || bitesTaken > 0), $"a ridden wolf stays put next to enemies (own move {maxMove:0.00}, drift {drift:0.00} m, hits taken {bitesTaken})");
 
-            foreach (var b2 in boar)
+            foreach (var boar in boars)
             {
-                if (b2 != null)
+                if (boar != null)
                 {
                     // Removed through their ZNetView so the networked objects go away as well.
-                    b2.m_nview.Destroy();
+                    boar.m_nview.Destroy();
                 }
             }
             p.StopDoodadControl();
@@ -207,7 +207,7 @@ namespace WolfRiding.Dev
             {
                 var info = Harmony.GetPatchInfo(AccessTools.Method(betterRiding, "Update"));
                 // The owner must match the Harmony id this mod patches with.
-                Check(info != null && info.Prefixes.Any(x => x.owner == "zap.wolfriding"), "Better Riding's mount attack is skipped on wolves");
+                Check(info != null && info.Prefixes.Any(x => x.owner == WolfRidingPlugin.PluginGuid), "Better Riding's mount attack is skipped on wolves");
             }
             else
             {

@@ -143,8 +143,8 @@ namespace WolfRiding.Dev
                         Vector3 inFrame = Space(gear.Character).inverse.MultiplyPoint3x4(onWolf);
                         // The ray starts 3 m to the wolf's left and 0.3 m up, and aims at where
                         // the plain wolf's box would be once grown.
-                        Vector3 rayEnd = inFrame - gear.transform.right * 3f + Vector3.up * 0.3f;
-                        if (box.Hit(new Ray(rayEnd, inFrame - rayEnd)) > 0f) boxesOnTack++;
+                        Vector3 rayStart = inFrame - gear.transform.right * 3f + Vector3.up * 0.3f;
+                        if (box.Hit(new Ray(rayStart, inFrame - rayStart)) > 0f) boxesOnTack++;
                         else _report.Add($"  missed box of {box.Target?.name} at {box.Box.center}");
                     }
                     Check(gear.Boxes.Count > 0 && boxesOnTack == gear.Boxes.Count,
@@ -173,10 +173,10 @@ namespace WolfRiding.Dev
                 yield return StartCoroutine(MainShot($"z_sizes_growth{level:0}", Look(_spot + new Vector3(-1f, 0.8f, 2f), 180f, 11f, 1.4f)));
                 // Removal goes through ZNetView so the networked objects go as well, before the
                 // next growth level spawns its own.
-                foreach (var _w in scene.Wolves)
-                    if (_w.Gear != null) _w.Gear.NView.Destroy();
-                foreach (var _c in scene.Cubs)
-                    if (_c.Body != null) _c.Body.GetComponent<ZNetView>().Destroy();
+                foreach (var wolf in scene.Wolves)
+                    if (wolf.Gear != null) wolf.Gear.NView.Destroy();
+                foreach (var cub in scene.Cubs)
+                    if (cub.Body != null) cub.Body.GetComponent<ZNetView>().Destroy();
                 yield return new WaitForSecondsRealtime(0.5f);
             }
 
@@ -218,13 +218,11 @@ namespace WolfRiding.Dev
             var leapHeights = new List<float>();
             // One wolf is 0* at StarGrowth 1, so size 1. The other is 2* at StarGrowth 2, so size
             // 1.4 by the rule in the sizes check.
-            var leaps = new (string Note, float Size, int Stars)[] { ("small (0*)", 1f, 0), ("big (2*, StarGrowth 2)", 2f, 2) };
-            foreach (var (note, fit, stars) in leaps)
+            var leaps = new (string Note, float StarGrowth, int Stars)[] { ("small (0*)", 1f, 0), ("big (2*, StarGrowth 2)", 2f, 2) };
+            foreach (var (rideSizeName, starGrowth, stars) in leaps)
             {
-                string rideSizeName = note;
                 WolfGear gear;
-                // The Size field is used as the StarGrowth value for this ride.
-                growth.Value = fit;
+                growth.Value = starGrowth;
                 yield return null;
                 gear = StarWolf("Wolf", _spot, walkHeading, stars).GetComponent<WolfGear>();
                 yield return new WaitForSecondsRealtime(1.5f);
@@ -288,7 +286,7 @@ namespace WolfRiding.Dev
                 // The leap is measured on full stamina so the result does not depend on what the
                 // earlier pacing used.
                 gear.Saddle.SetStamina(gear.Saddle.GetMaxStamina()); // the pacing above drank it down
-                float hip = gear.transform.position.y, apex = hip;
+                float takeOff = gear.transform.position.y, apex = takeOff;
                 Ride(player, Vector3.zero, false, false, false, true);
                 float leapAt = Time.time;
                 while (Time.time - leapAt < 1.6f)
@@ -297,7 +295,7 @@ namespace WolfRiding.Dev
                     Ride(player, Vector3.zero);
                     yield return new WaitForFixedUpdate();
                 }
-                float leap = apex - hip;
+                float leap = apex - takeOff;
                 // Leap height is expected to grow with the square root of size: 1.0 m for size 1
                 // and about 1.18 m for size 1.4. Anything from half to 1.8 times that passes.
                 float wantLeap = Mathf.Sqrt(size);

@@ -130,9 +130,9 @@ namespace WolfRiding.Dev
         /// </summary>
         private IEnumerator BodyResearch()
         {
-            var on = Player.m_localPlayer;
-            on.SetGodMode(true);
-            var at = on.transform.position + new Vector3(8, 0, 0);
+            var player = Player.m_localPlayer;
+            player.SetGodMode(true);
+            var at = player.transform.position + new Vector3(8, 0, 0);
             var wolf = SpawnTame("Wolf", at);
             yield return new WaitForSecondsRealtime(2.0f);
             var root = wolf.transform;
@@ -177,12 +177,12 @@ namespace WolfRiding.Dev
                 }
                 if (verts == null) continue;
                 {
-                    var world = verts.Select(v => meshToRoot.MultiplyPoint3x4(v)).ToArray();
+                    var local = verts.Select(v => meshToRoot.MultiplyPoint3x4(v)).ToArray();
                     // a wavefront dump of the whole mesh, in body-local metres
                     var ob = new System.Text.StringBuilder();
                     // Invariant formatting keeps the decimal point a '.', whatever the machine's
                     // locale.
-                    foreach (var v in world) ob.Append(System.FormattableString.Invariant($"v {v.x:F5} {v.y:F5} {v.z:F5}\n"));
+                    foreach (var v in local) ob.Append(System.FormattableString.Invariant($"v {v.x:F5} {v.y:F5} {v.z:F5}\n"));
                     var tris = mesh.triangles;
                     // Wavefront indices start at 1. A trailing group of fewer than three indices
                     // is dropped.
@@ -206,15 +206,15 @@ namespace WolfRiding.Dev
                         wt.Append(sk.bones[b].name).Append('\n');
                     }
                     File.WriteAllText(Path.Combine(_out, "wolf_bones.txt"), wt.ToString());
-                    _report.Add($"ENVELOPE source {src} n {world.Length} " +
-                                $"x {world.Min(v => v.x):F2}..{world.Max(v => v.x):F2} " +
-                                $"y {world.Min(v => v.y):F2}..{world.Max(v => v.y):F2} " +
-                                $"z {world.Min(v => v.z):F2}..{world.Max(v => v.z):F2}");
+                    _report.Add($"ENVELOPE source {src} n {local.Length} " +
+                                $"x {local.Min(v => v.x):F2}..{local.Max(v => v.x):F2} " +
+                                $"y {local.Min(v => v.y):F2}..{local.Max(v => v.y):F2} " +
+                                $"z {local.Min(v => v.z):F2}..{local.Max(v => v.z):F2}");
                     // horizontal slices: the half-width the body has at each depth of the spine
                     for (float sz = -1.0f; sz <= 1.31f; sz += 0.1f)
                     {
                         // Each band is 0.12 m deep, so neighbouring bands overlap by 0.02 m.
-                        var band = world.Where(v => Mathf.Abs(v.z - sz) < 0.06f).ToArray();
+                        var band = local.Where(v => Mathf.Abs(v.z - sz) < 0.06f).ToArray();
                         if (band.Length == 0) continue;
                         var top = band.Max(v => v.y);
                         var bottom = band.Min(v => v.y);
@@ -240,9 +240,9 @@ namespace WolfRiding.Dev
             if (pf == null) { _report.Add("spawn: no " + prefab); return null; }
             // placed just above the ground
             at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.2f;
-            var go = UnityEngine.Object.Instantiate(pf, at, Quaternion.Euler(0, 0, 0));
+            var go = UnityEngine.Object.Instantiate(pf, at, Quaternion.identity);
             var c = go.GetComponent<Character>();
-            var T = go.GetComponent<Tameable>(); if (T != null) T.Tame();
+            var tameable = go.GetComponent<Tameable>(); if (tameable != null) tameable.Tame();
             var ai = go.GetComponent<MonsterAI>();
             // A huge interval and a zero range stop random wandering. Clearing the follow target
             // keeps the tamed wolf from walking to the player.

@@ -374,11 +374,11 @@ namespace WolfRiding.Dev
         {
             var b = new Bounds();
             // With no enabled renderer, the result is an empty Bounds at the origin.
-            bool first = false;
+            bool any = false;
             foreach (var r in go.GetComponentsInChildren<Renderer>())
             {
                 if (r is ParticleSystemRenderer || !r.enabled) continue;
-                if (!first) { b = r.bounds; first = true; } else b.Encapsulate(r.bounds);
+                if (!any) { b = r.bounds; any = true; } else b.Encapsulate(r.bounds);
             }
             return b;
         }
@@ -412,7 +412,7 @@ namespace WolfRiding.Dev
         /// A wolf from the game's own prefab, tamed on the spot and kept from wandering off or
         /// following the player; returns its <see cref="WolfGear"/>.
         /// </summary>
-        private WolfRiding.Gameplay.WolfGear TameWolf(Vector3 at, float yaw, string prefab = "Wolf")
+        private WolfGear TameWolf(Vector3 at, float yaw, string prefab = "Wolf")
         {
             var src = ZNetScene.instance.GetPrefab(prefab);
             at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.1f;
@@ -426,7 +426,7 @@ namespace WolfRiding.Dev
             ai.m_randomMoveInterval = 9999f;
             ai.m_randomMoveRange = 0f;
             ai.SetFollowTarget(null);       // a tame wolf follows the player by default; the test stands still
-            return wolf.GetComponent<WolfRiding.Gameplay.WolfGear>();
+            return wolf.GetComponent<WolfGear>();
         }
 
         /// <summary>
@@ -437,30 +437,30 @@ namespace WolfRiding.Dev
         {
             int n = 0;
             // One scratch mesh is reused for every skinned renderer and destroyed at the end.
-            var mesh = new UnityEngine.Mesh();
-            foreach (var r in UnityEngine.Object.FindObjectsByType<UnityEngine.Renderer>(FindObjectsSortMode.None))
+            var mesh = new Mesh();
+            foreach (var r in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
             {
                 if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
                 if (r is ParticleSystemRenderer) continue;
                 // Candidates are chosen by their transform's pivot, not by where their geometry
                 // lies.
-                if (UnityEngine.Vector3.Distance(r.transform.position, c) > 2.5f) continue;
+                if (Vector3.Distance(r.transform.position, c) > 2.5f) continue;
 
                 float d = 0f;
-                if (r is UnityEngine.SkinnedMeshRenderer smr && smr.sharedMesh != null)
+                if (r is SkinnedMeshRenderer smr && smr.sharedMesh != null)
                 {
                     smr.BakeMesh(mesh, true);
-                    foreach (var v in mesh.vertices) d = UnityEngine.Mathf.Max(d, UnityEngine.Vector3.Distance(
+                    foreach (var v in mesh.vertices) d = Mathf.Max(d, Vector3.Distance(
                         smr.transform.TransformPoint(v), c));
                 }
-                else if (r is UnityEngine.LineRenderer lr)
+                else if (r is LineRenderer lr)
                 {
-                    var p = new UnityEngine.Vector3[lr.positionCount];
+                    var p = new Vector3[lr.positionCount];
                     lr.GetPositions(p);
-                    foreach (var v in p) d = UnityEngine.Mathf.Max(d, UnityEngine.Vector3.Distance(
+                    foreach (var v in p) d = Mathf.Max(d, Vector3.Distance(
                         lr.useWorldSpace ? v : lr.transform.TransformPoint(v), c));
                 }
-                else d = UnityEngine.Vector3.Distance(r.bounds.center, c) + r.bounds.extents.magnitude;
+                else d = Vector3.Distance(r.bounds.center, c) + r.bounds.extents.magnitude;
                 if (d <= 3f) continue;
 
                 n++;
