@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WolfRiding.Tests
 {
-    // Jobs 1 to 5: loading, the tack items, their recipes, the harness bind, tooltip and icon.
+    // Loading, the tack items, their recipes, the harness bind, tooltip and icon.
     [Collection("plugin")]
     public class CraftingTests
     {

@@ -35,7 +35,7 @@ namespace Wolfborn
 
 namespace WolfRiding.Tests
 {
-    /// <summary>Riding, biting, barding, appetite, climbing and the optional mods (jobs 10, 11, 13, 15, 16, 17).</summary>
+    /// <summary>Riding, biting, barding, appetite, climbing and the optional mods.</summary>
     [Collection("plugin")]
     public class RidingTests
     {

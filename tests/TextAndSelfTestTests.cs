@@ -9,7 +9,7 @@ using Xunit;
 
 namespace WolfRiding.Tests
 {
-    /// <summary>Job 19 (the plugin's texts in the game's language) and job 20 (the self test's start).</summary>
+    /// <summary>The plugin's texts in the game's language, and the self test's start.</summary>
     [Collection("plugin")]
     public class TextAndSelfTestTests
     {
